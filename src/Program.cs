@@ -12,7 +12,7 @@ namespace QuickInstall
         private static extern int SetCurrentProcessExplicitAppUserModelID(string value);
 
         [STAThread]
-        private static void Main()
+        private static void Main(string[] args)
         {
             // Must run before any connection is made; .NET Framework 4.5 does not offer TLS 1.2 by
             // default, so HTTPS servers that require it would fail.
@@ -23,7 +23,8 @@ namespace QuickInstall
             Application.EnableVisualStyles();
             // Must be called before any window is created, or Windows Forms throws.
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new MainWindow());
+            // The first argument, when given, is the address of the download service.
+            Application.Run(args.Length > 0 ? new MainWindow(args[0]) : new MainWindow());
         }
     }
 

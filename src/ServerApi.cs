@@ -87,4 +87,12 @@ namespace QuickInstall
         }
         public sealed class TicketResponse { public string Url { get; set; } public long Size { get; set; } public string Sha1 { get; set; } public string Expires { get; set; } }
     }
+
+    // The service's JSON bodies; JavaScriptSerializer fills public properties by name.
+    public sealed class Release { public string Id { get; set; } public string Name { get; set; } public long Size { get; set; } public bool Ready { get; set; } }
+    public sealed class ReleaseList { public Release[] Versions { get; set; } }
+    public sealed class LoginResult { public string Token { get; set; } }
+
+    // Thrown on 401 so the window can return to the login screen with the service's message.
+    public sealed class LoginRequiredException : Exception { public LoginRequiredException(string message) : base(message) { } }
 }
