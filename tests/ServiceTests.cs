@@ -59,9 +59,9 @@ public class ServiceTests : IDisposable
     {
         readonly ITicketSource inner;
         readonly Func<int, DownloadTicket, DownloadTicket> change;
-        int calls;
+        public int Calls;
         public Tickets(ITicketSource inner, Func<int, DownloadTicket, DownloadTicket> change) { this.inner = inner; this.change = change; }
-        public async Task<DownloadTicket> GetAsync(CancellationToken cancel) { return change(++calls, await inner.GetAsync(cancel)); }
+        public async Task<DownloadTicket> GetAsync(CancellationToken cancel) { return change(++Calls, await inner.GetAsync(cancel)); }
     }
 
     static DownloadTicket Unknown(DownloadTicket ticket) { ticket.Url = ticket.Url.Substring(0, ticket.Url.LastIndexOf('/') + 1) + "unknown"; return ticket; }
@@ -90,9 +90,10 @@ public class ServiceTests : IDisposable
         File.WriteAllText(Path.Combine(volume, "setup.exe"), "#!/bin/sh\npwd > '" + mark + "'\n");
         Process.Start("chmod", "+x " + Path.Combine(volume, "setup.exe")).WaitForExit();
         Process.Start("xorriso", "-as mkisofs -quiet -R -o " + Path.Combine(images, "release.iso") + " " + volume).WaitForExit();
-        string stubs = Path.GetDirectoryName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')));
-        while (!File.Exists(Path.Combine(stubs, "stubs", "powershell.exe"))) stubs = Path.GetDirectoryName(stubs);
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        // The PowerShell stand-in is found on PATH, as the README's start command puts it there.
+        string top = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(top, "stubs", "powershell.exe"))) top = Path.GetDirectoryName(top.TrimEnd('/'));
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(top, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
 
         InstallConfig config = await Prepare();
         string iso = await Download(config, new ServerTickets(api, config));
@@ -138,8 +139,10 @@ public class ServiceTests : IDisposable
         string iso = await Download(config, new Tickets(new ServerTickets(api, config), (n, ticket) => n == 1 ? Unknown(ticket) : ticket));
         Assert.Equal(data, File.ReadAllBytes(iso));
         File.Delete(iso);
-        IOException failed = await Assert.ThrowsAsync<IOException>(() => Download(config, new Tickets(new ServerTickets(api, config), (n, ticket) => Unknown(ticket))));
+        Tickets refused = new Tickets(new ServerTickets(api, config), (n, ticket) => Unknown(ticket));
+        IOException failed = await Assert.ThrowsAsync<IOException>(() => Download(config, refused));
         Assert.Contains("已保留进度", failed.Message);
+        Assert.Equal(1 + 5, refused.Calls);
         Assert.True(File.Exists(iso + ".download"));
     }
 
