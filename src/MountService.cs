@@ -14,7 +14,7 @@ namespace QuickInstall
         {
             // Single quotes make a literal PowerShell string; a quote inside is doubled.
             string path = "'" + Path.GetFullPath(iso).Replace("'", "''") + "'";
-            string script = "$ErrorActionPreference='Stop';$image=Get-DiskImage -ImagePath " + path + ";if(-not $image.Attached){$image=Mount-DiskImage -ImagePath " + path + " -PassThru};$volume=$image|Get-Volume;$volume.DriveLetter+':\\'";
+            string script = "$ErrorActionPreference='Stop';$image=Get-DiskImage -ImagePath " + path + ";if(-not $image.Attached){$image=Mount-DiskImage -ImagePath " + path + " -PassThru};$volume=$image|Get-Volume;'{0}:\\' -f $volume.DriveLetter";
             ProcessStartInfo start = new ProcessStartInfo("powershell.exe", "-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command \"" + script + "\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
             string output, error;
             try {
